@@ -264,9 +264,9 @@ namespace BlueADL2
             int min = UnpackBCD(mData[0x04]);
             int sec = UnpackBCD(mData[STARTSECOND]);
 
-            // Seconds outside 0..60 become 0; this check does not cover 60 itself, and the other
-            // fields are not range checked, so bad bytes throw from the DateTime constructor.
-            if ((sec > 60) || (sec < 0))
+            // Seconds outside 0..59 become 0; the other fields are not range checked, so bad
+            // bytes throw from the DateTime constructor.
+            if ((sec > 59) || (sec < 0))
             {
                 sec = 0;
             }

@@ -56,7 +56,7 @@ namespace BlueADL2
                 if (currentStream != null)
                 {
                     currentStream.Close();
-
+                    currentStream = null;
                 }
 
                 if (bc != null)
@@ -78,8 +78,8 @@ namespace BlueADL2
                 bc.Connect(new BluetoothEndPoint(currentDevice.DeviceAddress, guid));
 
 
-                // A failed stream attempt leaves currentStream unchanged, so after closing it
-                // above a stale closed stream may still be non-null here.
+                // A failed stream attempt leaves currentStream null, since the previous stream was
+                // closed and cleared above.
                 AttemptConnectStream();
 
                 if (currentStream == null)
