@@ -251,7 +251,7 @@ namespace SqlServer
                 values.Add(ReadValue(m, ref p));
             }
 
-            MySqlCommand cmd = this.db.CreateCommand();
+            using MySqlCommand cmd = this.db.CreateCommand();
             StringBuilder sql = new StringBuilder();
             bool executeSql = name.Equals("sp_executesql", StringComparison.OrdinalIgnoreCase);
             // sp_executesql's first two parameters are the statement and its declarations.
@@ -344,6 +344,7 @@ namespace SqlServer
             int count = reader.FieldCount;
             byte[] types = new byte[count];
             byte[] scales = new byte[count];
+            IList<System.Data.Common.DbColumn> schema = reader.GetColumnSchema();
             this.w.Write((byte)0x81);
             this.w.Write((ushort)count);
             for (int i = 0; i < count; i++)
@@ -366,7 +367,7 @@ namespace SqlServer
                 else if (code == TypeCode.Decimal)
                 {
                     types[i] = 0x6A;
-                    scales[i] = (byte)Math.Min(reader.GetColumnSchema()[i].NumericScale ?? 0, 28);
+                    scales[i] = (byte)Math.Min(schema[i].NumericScale ?? 0, 28);
                     this.w.Write(new byte[] { 0x6A, 17, 38, scales[i] });
                 }
                 else if (code == TypeCode.DateTime)
