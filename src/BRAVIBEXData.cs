@@ -220,13 +220,12 @@ namespace BlueADL2
         } // GetTripTime()
 		
 		/// <summary>
-		/// Only hour, minute and second are compared, so a trip across midnight gives a negative
-		/// result, e.g. 23:50 to 00:10 gives -1420.
+		/// The dates are compared too, so a trip across midnight keeps its span, e.g. 23:50 to
+		/// 00:10 the next day gives 20.
 		/// </summary>
 		public decimal GetTimeInMinutes(DateTime tstop, DateTime tstart)
         {
-            return decimal.Parse(((tstop.Minute + (tstop.Second / 60.0) + (tstop.Hour * 60)) -
-                                 (tstart.Minute + (tstart.Second / 60.0) + (tstart.Hour * 60))).ToString());
+            return decimal.Parse((tstop - tstart).TotalMinutes.ToString());
         } // GetTimeInMinutes()
 		
 		/// <summary>

@@ -175,12 +175,28 @@ namespace BlueADL2
 			serviceList.Text = "";
 			btnProperties.Enabled = false;
 			btnRefresh.Enabled = false;
-			tmibt.bc = new InTheHand.Net.Sockets.BluetoothClient();
+			try
+			{
+				tmibt.bc = new InTheHand.Net.Sockets.BluetoothClient();
 
-			// Synchronous discovery: at most 200 devices, and only ones not already authenticated
-			// or remembered. The UI thread blocks until it returns.
-			aryBDI = tmibt.bc.DiscoverDevices(200, false,false, true);
-			tmibt.bc.Close();
+				// Synchronous discovery: at most 200 devices, and only ones not already authenticated
+				// or remembered. The UI thread blocks until it returns.
+				aryBDI = tmibt.bc.DiscoverDevices(200, false,false, true);
+			}
+			catch(Exception ex)
+			{
+				// Radio off or discovery failed: no device is listed, and Refresh is enabled again
+				// below so that the user can retry.
+				aryBDI = new InTheHand.Net.Sockets.BluetoothDeviceInfo[0];
+				MessageBox.Show (ex.Message);
+			}
+			finally
+			{
+				if(tmibt.bc != null)
+				{
+					tmibt.bc.Close();
+				}
+			}
 			foreach(InTheHand.Net.Sockets.BluetoothDeviceInfo bdiDevice in aryBDI)
 			{
 				lbDevices.Items.Add(bdiDevice.DeviceName);

@@ -15,9 +15,9 @@ namespace BlueADL2
 		{
             string strSeparator="_";
             DateTime dtTemp = DateTime.Now;
-            // Date and time parts are not zero-padded, so different times can yield the same name;
-            // writes within one minute share a file.
-            strFilename = dtTemp.Year.ToString() + dtTemp.Month.ToString () + dtTemp.Day.ToString() + strSeparator + dtTemp.Hour.ToString() + dtTemp.Minute.ToString() + ".txt";           
+            // Date and time parts are zero-padded, so each minute has its own name; writes within
+            // one minute share a file.
+            strFilename = dtTemp.Year.ToString() + dtTemp.Month.ToString ("00") + dtTemp.Day.ToString("00") + strSeparator + dtTemp.Hour.ToString("00") + dtTemp.Minute.ToString("00") + ".txt";           
 		}
 
 		public void SetPath(string path)

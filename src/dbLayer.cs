@@ -569,10 +569,10 @@ namespace BlueADL2
 		}
 
          /// <summary>
-         /// Errors are swallowed and nothing is returned. A caller cannot learn whether the flags
-         /// were set.
+         /// True once the procedure has run; false when the database is unreachable or the
+         /// procedure fails.
          /// </summary>
-         public void SetUploadFlags(string BTSerial)
+         public bool SetUploadFlags(string BTSerial)
          {
             string _spName="spSetUploadFlags";
 
@@ -588,10 +588,12 @@ namespace BlueADL2
                cmd.ExecuteNonQuery();
 				
                this.CloseConnection();
+               return(true);
             }
             catch(System.Exception)
             {
                this.CloseConnection();
+               return(false);
             }
          }
 

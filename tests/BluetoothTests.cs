@@ -56,6 +56,40 @@ namespace BlueADL2.Tests
         }
 
         [Fact]
+        public void RefreshCanBeRetriedAfterTheRadioWasOff()
+        {
+            // A device file that is not there is the radio off.
+            string devices = Environment.GetEnvironmentVariable("BLUETOOTH_DEVICES");
+            Environment.SetEnvironmentVariable("BLUETOOTH_DEVICES", devices + ".off");
+            using (FindNearby form = new FindNearby())
+            {
+                bool errorShown = false;
+                Timer timer = new Timer();
+                timer.Interval = 100;
+                timer.Tick += delegate
+                {
+                    foreach (Form box in Application.OpenForms.Cast<Form>().Where(f => f != form).ToList())
+                    {
+                        errorShown = true;
+                        box.Close();
+                    }
+                };
+                timer.Start();
+                form.Show();
+                timer.Stop();
+                ListBox list = Field<ListBox>(form, "lbDevices");
+                Button refresh = Field<Button>(form, "btnRefresh");
+                Assert.True(errorShown);
+                Assert.Empty(list.Items);
+                Assert.True(refresh.Enabled);
+
+                Environment.SetEnvironmentVariable("BLUETOOTH_DEVICES", devices);
+                refresh.PerformClick();
+                Assert.Equal(2, list.Items.Count);
+            }
+        }
+
+        [Fact]
         public void ConnectsToAServiceOfADeviceInRange()
         {
             TMIBT tmibt = new TMIBT();

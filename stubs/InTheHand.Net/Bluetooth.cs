@@ -1,7 +1,7 @@
 // Stand-in for the Bluetooth stack and radio (32feet.NET's InTheHand.Net.Personal), which these
 // machines lack. Only the members that FindNearby and TMIBT call are here. The devices in range
 // come from the text file named by BLUETOOTH_DEVICES, one a line: 12 hex digits, a space, the
-// device's name. No file means no devices.
+// device's name. No file means the radio is off, so no client can be made.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -60,6 +60,14 @@ namespace InTheHand.Net.Sockets
     public class BluetoothClient : IDisposable
     {
         private Stream stream;
+
+        public BluetoothClient()
+        {
+            if (!File.Exists(Environment.GetEnvironmentVariable("BLUETOOTH_DEVICES")))
+            {
+                throw new PlatformNotSupportedException("No Bluetooth radio is on.");
+            }
+        }
 
         /// <summary>
         /// The devices in range are new, unpaired ones, so they are found only when unknown
