@@ -132,7 +132,7 @@ namespace InTheHand.Net.Sockets
         {
             List<BluetoothDeviceInfo> devices = new List<BluetoothDeviceInfo>();
             string file = Environment.GetEnvironmentVariable("BLUETOOTH_DEVICES");
-            if (string.IsNullOrEmpty(file) || !File.Exists(file))
+            if (!File.Exists(file))
             {
                 return devices;
             }
