@@ -8,7 +8,7 @@ cd "$(dirname "$0")"
 export MONO_IOMAP=all
 
 missing=""
-for package in mono-complete xvfb xauth mariadb-server; do
+for package in mono-complete xvfb mariadb-server; do
    dpkg -s "$package" >/dev/null 2>&1 || missing="$missing $package"
 done
 if [ -n "$missing" ]; then
@@ -25,13 +25,19 @@ pkill -f SqlServer.dll || true
 nohup dotnet stubs/SqlServer/bin/Debug/net10.0/SqlServer.dll 14330 >/tmp/sqlserver-stand-in.log 2>&1 &
 until (exec 3<>/dev/tcp/127.0.0.1/14330) 2>/dev/null; do sleep 0.2; done
 
+# Without a display, an Xvfb of its own: it takes the first free display, and -ac lets the
+# local clients in without an xauth cookie.
+if [ -z "$DISPLAY" ]; then
+   exec 3< <(exec Xvfb -displayfd 1 -ac -nolisten tcp)
+   trap "kill $!" EXIT
+   read -r display <&3
+   export DISPLAY=":$display"
+fi
+
 if [ "$1" = "start" ]; then
    export BLUETOOTH_DEVICES="$(realpath "${2:-stubs/InTheHand.Net/devices.txt}")"
-   if [ -n "$DISPLAY" ]; then
-      exec mono src/bin/Debug/net48/FindAndConnect.exe
-   fi
-   exec xvfb-run -a mono src/bin/Debug/net48/FindAndConnect.exe
+   mono src/bin/Debug/net48/FindAndConnect.exe
 else
-   xvfb-run -a mono "${NUGET_PACKAGES:-$HOME/.nuget/packages}/xunit.runner.console/2.9.3/tools/net48/xunit.console.exe" \
+   mono "${NUGET_PACKAGES:-$HOME/.nuget/packages}/xunit.runner.console/2.9.3/tools/net48/xunit.console.exe" \
       tests/bin/Debug/net48/FindAndConnect.Tests.dll -noshadow -parallel none
 fi
