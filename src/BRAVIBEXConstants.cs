@@ -8,7 +8,7 @@ namespace BlueADL2
 
 
 		/// <summary>
-		/// Command codes sent to the module; the cast values above 0x7F still fit one byte.
+		/// Command codes sent to the module; the values above 0x7F still fit one byte.
 		/// </summary>
 		public const int TMIDATARECORD				= 0x01;
 		public const int TMIGETPARAMETER			= 0x02;
@@ -16,9 +16,9 @@ namespace BlueADL2
 		public const int TMIDATARECORDREQUEST		= 0x06;
 		public const int TMINEWPINCODE				= 0x07;
 		public const int TMIGETSERIALNUMBER			= 0x08;
-		public const int TMIGETTMIBLUECODEVERSION	= (byte) 0x09;
-		public const int TMICLEARMODULE				= (byte) 0xC5;
-		public const int TMIUPLOADTMIBLUECODECMD	= (byte) 0xAF;
+		public const int TMIGETTMIBLUECODEVERSION	= 0x09;
+		public const int TMICLEARMODULE				= 0xC5;
+		public const int TMIUPLOADTMIBLUECODECMD	= 0xAF;
 
         /// <summary>
         /// Total command lengths in bytes for each request; they must match what the module
@@ -47,7 +47,7 @@ namespace BlueADL2
 		public const int TMIPARAMETERROUTINGCOURSE		 = 0x08;
 
 
-		public const byte TMICLEARMODULEPARAMETER		 = (byte) 0x5F;
+		public const byte TMICLEARMODULEPARAMETER		 = 0x5F;
 
 
 		/// <summary>

@@ -124,7 +124,7 @@ namespace BlueADL2
 
 			// List items are added in aryBDI order, so the list index is also the array index.
 			// Properties is only enabled after a selection, so the index is not -1 here.
-			bdiDevice = (InTheHand.Net.Sockets.BluetoothDeviceInfo)aryBDI[lbDevices.SelectedIndex];
+			bdiDevice = aryBDI[lbDevices.SelectedIndex];
 
 			lblStatus.Text = "Retrieving Information on: "+ tmibt.FormatAddress(bdiDevice.DeviceAddress.ToString());
 
@@ -223,7 +223,7 @@ namespace BlueADL2
 				return;
 			}
 
-			bdiDevice = (InTheHand.Net.Sockets.BluetoothDeviceInfo)aryBDI[lbDevices.SelectedIndex];
+			bdiDevice = aryBDI[lbDevices.SelectedIndex];
 			lblStatus.Text = tmibt.FormatAddress(bdiDevice.DeviceAddress.ToString());
 			btnProperties.Enabled = true;
 		
