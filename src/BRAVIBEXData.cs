@@ -23,46 +23,46 @@ namespace BlueADL2
             char t;
             switch (mData[0])
             {
-                case 0x01:
+                case BRAVIBEXConstants.TMINORMALTRIPDATA:
                     t = 'T';
                     break;
-                case 0x02:
+                case BRAVIBEXConstants.TMIKEYONSTART:
                     t = 'K';
                     break;
-                case 0x10:
+                case BRAVIBEXConstants.TMISYSTEMRESETPOWERUP:
                     t = 'P';
                     break;
-                case 0x11:
+                case BRAVIBEXConstants.TMIDATAMEMORYCLEARED:
                     t = 'M';
                     break;
-                case 0x20:
+                case BRAVIBEXConstants.TMIGPSFIXESTABLISHED:
                     t = 'F';
                     break;
-                case 0x21:
+                case BRAVIBEXConstants.TMIGPSFIXLOST:
                     t = 'L';
                     break;
-                case 0x22:
+                case BRAVIBEXConstants.TMIANTENNAREMOVED:
                     t = 'X';
                     break;
-                case 0x31:
+                case BRAVIBEXConstants.TMIEVENT1:
                     t = 'A';
                     break;
-                case 0x32:
+                case BRAVIBEXConstants.TMIEVENT2:
                     t = 'B';
                     break;
-                case 0x33:
+                case BRAVIBEXConstants.TMIEVENT3:
                     t = 'C';
                     break;
-                case 0x34:
+                case BRAVIBEXConstants.TMIEVENT4:
                     t = 'D';
                     break;
-                case 0x35:
+                case BRAVIBEXConstants.TMIEVENT5:
                     t = 'E';
                     break;
-                case 0x41:
+                case BRAVIBEXConstants.TMITIMEDEVENT:
                     t = 'R';
                     break;
-                case 0x42:
+                case BRAVIBEXConstants.TMICOURSECHANGEEVENT:
                     t = 'S';
                     break;
                 default:
@@ -78,7 +78,7 @@ namespace BlueADL2
 		public int GetEventValue()
         {
             int iVal;
-            switch (mData[19])
+            switch (mData[EVENTSTATE])
             {
                 case 0x00:
                     iVal = FLAGFALSE;
@@ -99,8 +99,8 @@ namespace BlueADL2
 		public int GetHeading()
         {
             int iVal;
-            int iValMSB = (UnpackBCD(mData[17])) * 100;
-            int iValLSB = (UnpackBCD(mData[18])) & 0x00ff;
+            int iValMSB = (UnpackBCD(mData[HEADINGMSB])) * 100;
+            int iValLSB = (UnpackBCD(mData[HEADINGLSB])) & 0x00ff;
             iVal = iValMSB + iValLSB;
             return (iVal);
         } // GetHeading()
@@ -129,8 +129,8 @@ namespace BlueADL2
 		
 		public decimal GetMovingTime()
         {
-            int iValMSB = (mData[0x06] << 8) & 0xFF00;
-            int iValLSB = (mData[0x07] & 0x00FF);
+            int iValMSB = (mData[MOVINGTIMEMSB] << 8) & 0xFF00;
+            int iValLSB = (mData[MOVINGTIMELSB] & 0x00FF);
             decimal decVal = iValMSB + iValLSB;
             return decVal;
         } // GetMovingTime()
@@ -187,8 +187,8 @@ namespace BlueADL2
 		public decimal GetStopIdle()
         {
             double dRes;
-            int iValMSB = (mData[17] << 8) & 0xFF00;
-            int iValLSB = (mData[18] & 0x00FF);
+            int iValMSB = (mData[STOPIDLEMSB] << 8) & 0xFF00;
+            int iValLSB = (mData[STOPIDLELSB] & 0x00FF);
             dRes = (iValMSB + iValLSB) / 60.0;
             return decimal.Parse(dRes.ToString());
         }
@@ -256,11 +256,11 @@ namespace BlueADL2
             // convert from custom BCD format to a date & time
             DateTime d;
 
-            int year = 2000 + UnpackBCD(mData[0x03]);
-            int month = UnpackBCD(mData[0x02]);
-            int day = UnpackBCD(mData[0x01]);
-            int hr = UnpackBCD(mData[0x05]);
-            int min = UnpackBCD(mData[0x04]);
+            int year = 2000 + UnpackBCD(mData[STARTYEAR]);
+            int month = UnpackBCD(mData[STARTMONTH]);
+            int day = UnpackBCD(mData[STARTDAY]);
+            int hr = UnpackBCD(mData[STARTHOUR]);
+            int min = UnpackBCD(mData[STARTMINUTE]);
             int sec = UnpackBCD(mData[STARTSECOND]);
 
             // Seconds outside 0..59 become 0; the other fields are not range checked, so bad
@@ -286,13 +286,13 @@ namespace BlueADL2
         /// </summary>
         public DateTime GetStopTime()
         {
-            int year = 2000 + UnpackBCD(mData[0x03]);
-            int month = UnpackBCD(mData[0x02]);
-            int day = UnpackBCD((byte)(mData[0x0f] & 0x7f));
+            int year = 2000 + UnpackBCD(mData[STARTYEAR]);
+            int month = UnpackBCD(mData[STARTMONTH]);
+            int day = UnpackBCD((byte)(mData[STOPDAY] & STOPDAYMASKBIT));
             int hr;
             int min;
             // year rollover case
-            int startDay = UnpackBCD(mData[0x01]); // start day of the trip
+            int startDay = UnpackBCD(mData[STARTDAY]); // start day of the trip
             // A smaller stop day means the trip crossed a month end, e.g. start day 31 in month 12
             // with stop day 1 gives month 1 of the next year.
             if (startDay > day)
@@ -405,13 +405,13 @@ namespace BlueADL2
 		/// </summary>
 		public decimal GetMaxSpeed()
         {
-            return ((decimal)mData[0x10]);
+            return (mData[MAXSPEED]);
         } // GetMaxSpeed()
 		
 		public decimal GetDistance()
         {
-            uint iValMSB = ((uint)mData[0x08] << 8) & 0xFF00;
-            uint iValLSB = (mData[0x09] & (uint)0x00FF);
+            uint iValMSB = ((uint)mData[DISTANCEMSB] << 8) & 0xFF00;
+            uint iValLSB = (mData[DISTANCELSB] & (uint)0x00FF);
             double res = (iValMSB + iValLSB) * 0.025;
 
             return (Convert.ToDecimal(res));
@@ -497,8 +497,7 @@ namespace BlueADL2
 
         public int GetEstimatedFlg()
         {
-            int iVal = FLAGFALSE;
-            return (iVal);
+            return (FLAGFALSE);
         } // GetEstimatedFlg()
 
         /// <summary>
