@@ -276,12 +276,11 @@ namespace BlueADL2
         public void SetServer(string pServer)
         {
             Assembly executingAssem = Assembly.GetExecutingAssembly();
-            string s1 = executingAssem.Location;
-            string s2 = s1;
+            string assemLocation = executingAssem.Location;
 
-            s2 = Path.GetDirectoryName(s1);
+            string assemFolder = Path.GetDirectoryName(assemLocation);
 
-            FileInfo fi = new FileInfo(s2 + @"\FindAndConnect.exe.config");
+            FileInfo fi = new FileInfo(assemFolder + @"\FindAndConnect.exe.config");
 
             XmlDocument doc = new XmlDocument();
             doc.Load(fi.FullName);
