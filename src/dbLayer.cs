@@ -70,7 +70,7 @@ namespace BlueADL2
       /// </summary>
       public DataSet GetSystemSettings()
    	{
-		DataSet rst5 = new DataSet();
+		DataSet rst = new DataSet();
 		string _spName="spGetSystemSettings";
         bool _Open = true;
 
@@ -86,24 +86,24 @@ namespace BlueADL2
                 cmd.CommandType	= CommandType.StoredProcedure;
                 cmd.Connection		= sqlcon;
                 SqlClient.SqlDataAdapter sdAdapter = new SqlClient.SqlDataAdapter(cmd);
-                sdAdapter.Fill(rst5);
+                sdAdapter.Fill(rst);
             }
             else
             {
                 // A failed open returns null without calling CloseConnection, because the
                 // connection was never opened.
-                rst5 = null;
-                return (rst5);
+                rst = null;
+                return (rst);
             }
    
             this.CloseConnection();
          }
          catch(System.Exception)
          {
-            rst5 = null;
+            rst = null;
             this.CloseConnection();
          }
-		 return(rst5);
+		 return(rst);
 	}
 
       /// <summary>
@@ -112,7 +112,6 @@ namespace BlueADL2
       /// </summary>
       public string GetDBVersion()
       {
-		  DataSet rst5 = new DataSet();
 		  string _spName="spGetDBVersion";
          string m_DBv = "";;
 
@@ -306,7 +305,7 @@ namespace BlueADL2
 		/// </summary>
 		public DataSet GetLocalServers()
 		{
-			DataSet rst3 = new DataSet();
+			DataSet rst = new DataSet();
 			string _spName="spListLocalServers";
 
 			try 
@@ -318,51 +317,51 @@ namespace BlueADL2
 						cmd.CommandType	= CommandType.StoredProcedure;
 						cmd.Connection		= sqlcon;
 						SqlClient.SqlDataAdapter sdAdapter = new SqlClient.SqlDataAdapter(cmd);
-						sdAdapter.Fill(rst3);
+						sdAdapter.Fill(rst);
 
 						this.CloseConnection();
 
-						return(rst3);
+						return(rst);
 			}
 			catch(System.Exception)
 			{
-				rst3 = null;
+				rst = null;
 				this.CloseConnection();
-				return(rst3);
+				return(rst);
 			}			
 		}
 
 		public DataSet GetVehicles(string BTaddress)
 		{
-			DataSet rst2 = new DataSet();
+			DataSet rst = new DataSet();
 
 			// LIKE is used rather than equality, so the caller decides matching. A value without %
 			// or _ matches only the exact formatted address, while % gives partial matches.
-			string _spName="SELECT BTV.BTSerialNumber, LUV.Name FROM         BTVehicles BTV INNER JOIN LU_Vehicles LUV ON BTV.VehicleID = LUV.ID WHERE     (dbo.bravibex_fmt_BD_ADDR(BTV.BD_ADDR_LAP, BTV.BD_ADDR_UAP, BTV.BD_ADDR_NAP) LIKE @BTaddress)";
+			string _sqlQuery="SELECT BTV.BTSerialNumber, LUV.Name FROM         BTVehicles BTV INNER JOIN LU_Vehicles LUV ON BTV.VehicleID = LUV.ID WHERE     (dbo.bravibex_fmt_BD_ADDR(BTV.BD_ADDR_LAP, BTV.BD_ADDR_UAP, BTV.BD_ADDR_NAP) LIKE @BTaddress)";
 
 			try 
 			{
 				this.OpenConnection();
 				SqlClient.SqlCommand cmd = new SqlClient.SqlCommand();
 					
-				cmd.CommandText	= _spName;
+				cmd.CommandText	= _sqlQuery;
 				cmd.CommandType	= CommandType.Text;
 				// A null address becomes SQL NULL. LIKE NULL matches no row, so the result is an
 				// empty table, not null.
 				cmd.Parameters.Add("@BTaddress",SqlDbType.VarChar).Value = (object)BTaddress ?? DBNull.Value;
 				cmd.Connection		= sqlcon;
 				SqlClient.SqlDataAdapter sdAdapter = new SqlClient.SqlDataAdapter(cmd);
-				sdAdapter.Fill(rst2);
+				sdAdapter.Fill(rst);
 
 				this.CloseConnection();
 
-				return(rst2);
+				return(rst);
 			}
 			catch(System.Exception)
 			{
-				rst2 = null;
+				rst = null;
 				this.CloseConnection();
-				return(rst2);
+				return(rst);
 			}
 		}
 
